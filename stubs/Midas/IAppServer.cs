@@ -1,0 +1,22 @@
+// Stand-in for the MIDAS application-server COM interface (its interop assembly can't be had).
+// It holds only the members that KNmVdeneBD.KNmVdene implements, in the signatures written there.
+
+namespace Midas
+{
+    #region IAppServer
+
+    /// <summary>
+    /// MIDAS application-server interface that legacy COM clients call.
+    /// </summary>
+    public interface IAppServer
+    {
+        object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData);
+        object AS_GetRecords(string ProviderName, int Count, out int RecsOut, int Options, string CommandText, ref object Params, ref object OwnerData);
+        object AS_DataRequest(string ProviderName, object Data);
+        object AS_GetProviderNames();
+        object AS_GetParams(string ProviderName, ref object OwnerData);
+        object AS_RowRequest(string ProviderName, object Row, int RequestType, ref object OwnerData);
+        void AS_Execute(string ProviderName, string CommandText, ref object Params, ref object OwnerData);
+    }
+    #endregion
+}
