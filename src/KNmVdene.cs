@@ -643,12 +643,16 @@ namespace KNmVdeneBD
 
         /// <summary>
         /// Saves the two values so InicializaServer can rebuild the channel later. The previous
-        /// channel is replaced without being closed.
+        /// channel, if any, is aborted before it is replaced.
         /// </summary>
         public void Set_Appserver(string valueA, string valueB)
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+            {
+                ((IClientChannel)com).Abort();
+            }
             com = new KactusDiscovery.ServiceWrapper<IKNmVdeneWCF>(valueA, valueB).Channel;
         }
 
@@ -664,7 +668,8 @@ namespace KNmVdeneBD
         private string g_valueB;
 
         /// <summary>
-        /// Calling Close on a faulted WCF channel throws, so a faulted channel is aborted instead.
+        /// Calling Close on a faulted WCF channel throws, so a faulted channel is aborted instead,
+        /// and so is one whose Close fails because the server already dropped the session.
         /// If the object was never connected, nothing is released.
         /// </summary>
         public void Dispose()
@@ -677,7 +682,14 @@ namespace KNmVdeneBD
                 }
                 else
                 {
-                    ((IClientChannel)com).Close();
+                    try
+                    {
+                        ((IClientChannel)com).Close();
+                    }
+                    catch (CommunicationException)
+                    {
+                        ((IClientChannel)com).Abort();
+                    }
                 }
             }
         }

@@ -178,7 +178,7 @@ namespace KNmVdeneBD.Tests
             Listener idle = new Listener(0, 1, new StringWriter());
             idle.Start();
             string port = idle.Port.ToString();
-            KNmVdene sql = Connect(port), records = Connect(port), generic = Connect(port), execute = Connect(port);
+            using KNmVdene sql = Connect(port), records = Connect(port), generic = Connect(port), execute = Connect(port);
             Thread.Sleep(2500);
 
             object dataOut;
