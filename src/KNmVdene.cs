@@ -16,7 +16,7 @@ namespace KNmVdeneBD
     [ComVisible(true)]
     public interface IKNmVdene
     {
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string host, string port);
 
         #region Login / Permisos / Actualizacion Salidas / Generacion de RMT
         #region Login
@@ -633,7 +633,7 @@ namespace KNmVdeneBD
         private void InicializaServer()
         {
             int pint = 0;
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
             pint = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
             if (pint == 1)
             {
@@ -642,18 +642,18 @@ namespace KNmVdeneBD
         }
 
         /// <summary>
-        /// Saves the two values so InicializaServer can rebuild the channel later. The previous
+        /// Saves the host and port so InicializaServer can rebuild the channel later. The previous
         /// channel, if any, is aborted before it is replaced.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (com != null)
             {
                 ((IClientChannel)com).Abort();
             }
-            com = new KactusDiscovery.ServiceWrapper<IKNmVdeneWCF>(valueA, valueB).Channel;
+            com = new KactusDiscovery.ServiceWrapper<IKNmVdeneWCF>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
@@ -664,8 +664,8 @@ namespace KNmVdeneBD
         private object g_data_out;
         private string g_Txterror;
 
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         /// <summary>
         /// Calling Close on a faulted WCF channel throws, so a faulted channel is aborted instead,
