@@ -210,13 +210,13 @@ namespace KNmVdeneBD
             catch (CommunicationException cex)
             {
                 // Only communication failures are retried. A timeout is reported to the caller as
-                // its type name followed by the fixed inactivity text in Message.
+                // its type name followed by InactivityMessage.
                 InicializaServer();
                 return com.AS_DataRequest(ProviderName, datain);
             }
             catch (TimeoutException tex)
             {
-                throw new COMException(tex.GetType().FullName + Message);
+                throw new COMException(tex.GetType().FullName + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -243,7 +243,7 @@ namespace KNmVdeneBD
             }
             catch (TimeoutException tex)
             {
-                throw new COMException(tex.GetType().FullName + Message);
+                throw new COMException(tex.GetType().FullName + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -270,7 +270,7 @@ namespace KNmVdeneBD
             }
             catch (TimeoutException tex)
             {
-                throw new COMException(tex.GetType().FullName + Message);
+                throw new COMException(tex.GetType().FullName + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -297,7 +297,7 @@ namespace KNmVdeneBD
             }
             catch (TimeoutException tex)
             {
-                throw new COMException(tex.GetType().FullName + Message);
+                throw new COMException(tex.GetType().FullName + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -327,7 +327,7 @@ namespace KNmVdeneBD
             }
             catch (TimeoutException tex)
             {
-                throw new COMException(tex.GetType().FullName + Message);
+                throw new COMException(tex.GetType().FullName + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -416,11 +416,11 @@ namespace KNmVdeneBD
             {
                 // No reconnect is attempted. Both communication failures and timeouts produce the
                 // exception type name followed by the fixed inactivity text.
-                throw new COMException(cex.GetType().FullName + Message);
+                throw new COMException(cex.GetType().FullName + InactivityMessage);
             }
             catch (TimeoutException tex)
             {
-                throw new COMException(tex.GetType().FullName + Message);
+                throw new COMException(tex.GetType().FullName + InactivityMessage);
             }
             catch (Exception ex)
             {
@@ -447,11 +447,11 @@ namespace KNmVdeneBD
             {
                 // The text combines the exception type name with the fixed inactivity message, not
                 // with the exception's own message.
-                throw new COMException(cex.GetType().FullName + "  " + Message);
+                throw new COMException(cex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException tex)                //Error por time out en la comunicacion
             {
-                throw new COMException(tex.GetType().FullName + "  " + Message);
+                throw new COMException(tex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception ex)                        //Error inesperado
             {
@@ -473,11 +473,11 @@ namespace KNmVdeneBD
             }
             catch (CommunicationException cex)          //Error por comunicacion
             {
-                throw new COMException(cex.GetType().FullName + "  " + Message);
+                throw new COMException(cex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException tex)                //Error por time out en la comunicacion
             {
-                throw new COMException(tex.GetType().FullName + "  " + Message);
+                throw new COMException(tex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception ex)                        //Error inesperado
             {
@@ -503,11 +503,11 @@ namespace KNmVdeneBD
             }
             catch (CommunicationException cex)          //Error por comunicacion
             {
-                throw new COMException(cex.GetType().FullName + "  " + Message);
+                throw new COMException(cex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException tex)                //Error por time out en la comunicacion
             {
-                throw new COMException(tex.GetType().FullName + "  " + Message);
+                throw new COMException(tex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception ex)                        //Error inesperado
             {
@@ -529,11 +529,11 @@ namespace KNmVdeneBD
             }
             catch (CommunicationException cex)          //Error por comunicacion
             {
-                throw new COMException(cex.GetType().FullName + "  " + Message);
+                throw new COMException(cex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException tex)                //Error por time out en la comunicacion
             {
-                throw new COMException(tex.GetType().FullName + "  " + Message);
+                throw new COMException(tex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception ex)                        //Error inesperado
             {
@@ -556,11 +556,11 @@ namespace KNmVdeneBD
             }
             catch (CommunicationException cex)          //Error por comunicacion
             {
-                throw new COMException(cex.GetType().FullName + "  " + Message);
+                throw new COMException(cex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (TimeoutException tex)                //Error por time out en la comunicacion
             {
-                throw new COMException(tex.GetType().FullName + "  " + Message);
+                throw new COMException(tex.GetType().FullName + "  " + InactivityMessage);
             }
             catch (Exception ex)                        //Error inesperado
             {
@@ -619,7 +619,7 @@ namespace KNmVdeneBD
         /// Fixed text used in place of the exception message for several communication and timeout
         /// errors.
         /// </summary>
-        private string Message = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
+        private string InactivityMessage = "El tiempo de inactividad ha sido superado, por favor ingrese nuevamente";
 
         public KNmVdene() { }
 
