@@ -403,9 +403,9 @@ namespace KNmVdeneBD
 
             try
             {
-                object[] pDataOUTx;
-                int res = com.Generic(arrIn, out pDataOUTx);
-                pDataOUT = pDataOUTx;
+                object[] dataOUT;
+                int res = com.Generic(arrIn, out dataOUT);
+                pDataOUT = dataOUT;
                 return res;
             }
             catch (FaultException fex)
