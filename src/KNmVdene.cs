@@ -520,8 +520,7 @@ namespace KNmVdeneBD
             try
             {
                 object[] dataIN = (object[])pDataIN;
-                int res = com.GenerarRMT(dataIN);
-                return res;
+                return com.GenerarRMT(dataIN);
             }
             catch (FaultException fex)                  //Errores controlados
             {
@@ -632,10 +631,9 @@ namespace KNmVdeneBD
         /// </summary>
         private void InicializaServer()
         {
-            int pint = 0;
             Set_Appserver(g_host, g_port);
-            pint = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
-            if (pint == 1)
+            int res = ProgramLogin(g_data_in, out g_data_out, out g_Txterror);
+            if (res == 1)
             {
                 throw new COMException(g_Txterror);
             }
