@@ -91,7 +91,7 @@ namespace KNmVdeneBD
             {
                 throw new COMException(fex.Message);
             }
-            catch (CommunicationException cex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 res = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -101,7 +101,7 @@ namespace KNmVdeneBD
                 }
                 return res;
             }
-            catch (TimeoutException tex)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 res = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
@@ -158,7 +158,7 @@ namespace KNmVdeneBD
             {
                 throw new COMException(fex.Message);
             }
-            catch (CommunicationException cex)
+            catch (CommunicationException)
             {
                 // Reconnects and logs in, then retries once with the same arrParams. Timeouts are
                 // also retried here, unlike in AS_DataRequest.
@@ -167,7 +167,7 @@ namespace KNmVdeneBD
                 Params = "";
                 return res;
             }
-            catch (TimeoutException tex)
+            catch (TimeoutException)
             {
                 InicializaServer();
                 res = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrParams, ref OwnerData);
@@ -207,7 +207,7 @@ namespace KNmVdeneBD
             {
                 throw new COMException(fex.Message);
             }
-            catch (CommunicationException cex)
+            catch (CommunicationException)
             {
                 // Only communication failures are retried. A timeout is reported to the caller as
                 // its type name followed by InactivityMessage.
@@ -236,7 +236,7 @@ namespace KNmVdeneBD
             {
                 throw new COMException(fex.Message);
             }
-            catch (CommunicationException cex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetProviderNames();
@@ -263,7 +263,7 @@ namespace KNmVdeneBD
             {
                 throw new COMException(fex.Message);
             }
-            catch (CommunicationException cex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_GetParams(ProviderName, ref OwnerData);
@@ -290,7 +290,7 @@ namespace KNmVdeneBD
             {
                 throw new COMException(fex.Message);
             }
-            catch (CommunicationException cex)
+            catch (CommunicationException)
             {
                 InicializaServer();
                 return com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
@@ -587,7 +587,7 @@ namespace KNmVdeneBD
             {
                 throw new COMException(fex.Message);
             }
-            catch (CommunicationException cex)          //Error por comunicacion
+            catch (CommunicationException)              //Error por comunicacion
             {
                 InicializaServer();
                 // Recasts the original input, because variables declared inside the try block are
@@ -598,7 +598,7 @@ namespace KNmVdeneBD
                 pDataOUT = dataOUT;
                 return res2;
             }
-            catch (TimeoutException tex)                //Error por time out en la comunicacion
+            catch (TimeoutException)                    //Error por time out en la comunicacion
             {
                 InicializaServer();
                 object[] dataIN = (object[])pDataIN;
